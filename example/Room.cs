@@ -18,7 +18,6 @@ public sealed class Room : IDisposable
 	public readonly BDarScanner Scanner;
 	public readonly FVRViveHand Hand = new FVRViveHand();
 	public readonly Sosig LivingSosig;
-	public readonly Sosig DeadSosig;
 	public readonly HealthPickUp Health;
 	public readonly FVRFireArm Firearm;
 	public readonly RW_Powerup Powerup;
@@ -45,8 +44,7 @@ public sealed class Room : IDisposable
 		Place(Box("Wall", _room, WallLayer, new Vector3(20.2f, 3f, 0.2f)), new Vector3(0f, 1.5f, -10f));
 
 		LivingSosig = MakeSosig(new Vector3(6f, 0f, 2f));
-		DeadSosig = MakeSosig(new Vector3(4f, 0f, -4f));
-		DeadSosig.BodyState = Sosig.SosigBodyState.Dead;
+		MakeSosig(new Vector3(4f, 0f, -4f)).BodyState = Sosig.SosigBodyState.Dead;
 		Health = Target<HealthPickUp>("HealthPickUp", new Vector3(3f, 0.2f, 5f));
 		Firearm = Target<FVRFireArm>("Firearm", new Vector3(7f, 1f, -2f));
 		Powerup = Target<RW_Powerup>("Powerup", new Vector3(5f, 0.5f, 6f));

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
 	public enum QueryTriggerInteraction
 	{
-		UseGlobal,
 		Ignore,
 		Collide
 	}
@@ -32,14 +31,13 @@ namespace UnityEngine
 		public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 	}
 
-	// A box of the given size about its centre, in the object's local space.
+	// A box of the given size about the object's origin, in its local space.
 	public class BoxCollider : Collider
 	{
-		public Vector3 center;
 		public Vector3 size = Vector3.one;
 
-		internal Vector3 Min => center - size / 2f;
-		internal Vector3 Max => center + size / 2f;
+		internal Vector3 Min => size / -2f;
+		internal Vector3 Max => size / 2f;
 	}
 
 	public struct RaycastHit
@@ -99,7 +97,7 @@ namespace UnityEngine
 				float enter = float.NegativeInfinity;
 				float exit = float.PositiveInfinity;
 				Vector3 normal = Vector3.zero;
-				for (int axis = 0; axis < 3 && enter <= exit; axis++)
+				for (int axis = 0; axis < 3; axis++)
 				{
 					float oa = Axis(o, axis);
 					float da = Axis(d, axis);
