@@ -555,8 +555,12 @@ public class BDarScanner : FVRPhysicalObject
 
 		UpdateZoomDisplay();
 
-		// Immediately reposition currently tracked blips for the new range
-		UpdatePositionsAndAlpha(!_isPingActive ? 1.0f : Mathf.Clamp01(1f - (_pingAge / FadeDuration)));
+		// Immediately reposition currently tracked blips for the new range; in manual mode a faded
+		// ping's blips stay hidden until the next ping.
+		if (ContinuousScanning || _isPingActive)
+		{
+			UpdatePositionsAndAlpha(!_isPingActive ? 1.0f : Mathf.Clamp01(1f - (_pingAge / FadeDuration)));
+		}
 
 		// Play generic zoom sound using AudioEvent
 		if (ZoomSound != null)
@@ -1084,17 +1088,17 @@ public class BDarScanner : FVRPhysicalObject
 	}
 
 	/// <summary>
-	/// CanvasGroup alpha multiplies with the Image color alpha, so the visible opacity is alpha
-	/// squared: 0.5 shows as about 0.25 and 0.25 as about 0.06.
+	/// CanvasGroup alpha multiplies with the Image color alpha, so only one of them is set, or the
+	/// visible opacity would be alpha squared.
 	/// </summary>
 	private void ApplyAlphaToComponent(CanvasGroup cg, Image img, float alpha)
 	{
-		// Modify alpha using both CanvasGroup (cheap overlay) and Image color (direct color mix)
+		// Modify alpha using the CanvasGroup (cheap overlay), or the Image color without one
 		if (cg != null)
 		{
 			cg.alpha = alpha;
 		}
-		if (img != null)
+		else if (img != null)
 		{
 			Color c = img.color;
 			c.a = alpha;

@@ -126,6 +126,11 @@ public class ScannerTests
 		Assert.Equal("30m", room.Scanner.ZoomText.text);
 		Assert.True(Shows(room, "Sosig", OnScreen(SosigHead(room), 30f)));
 		Assert.Equal(new[] { "Ping", "Zoom" }, room.Sounds());
+
+		// Once the ping has faded, a zoom leaves its blips hidden.
+		room.Frames(room.Scanner.FadeDuration);
+		room.Frame(Touchpad);
+		Assert.All(room.Dots(), d => Assert.Equal("Wall", d.Kind));
 	}
 
 	[Fact]
