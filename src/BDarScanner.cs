@@ -144,7 +144,6 @@ public class BDarScanner : FVRPhysicalObject
 
 	// Reused storage lists
 	private readonly List<SosigLink> _foundSosigHeadsBuffer = new List<SosigLink>();
-	private readonly List<Rigidbody> _listOfRigidbodiesBuffer = new List<Rigidbody>();
 	private readonly List<FVRPhysicalObject> _currentDetectedItems = new List<FVRPhysicalObject>();
 	private readonly List<HealthPickUp> _currentDetectedHealth = new List<HealthPickUp>();
 	private readonly List<SosigLink> _deadSosigsPruneBuffer = new List<SosigLink>();
@@ -864,7 +863,6 @@ public class BDarScanner : FVRPhysicalObject
 	private List<SosigLink> FindSosigs(float range)
 	{
 		_foundSosigHeadsBuffer.Clear();
-		_listOfRigidbodiesBuffer.Clear();
 
 		// Gather colliders within range, including triggers.
 		Collider[] colliders = Physics.OverlapSphere(transform.position, range, SosigScanningMask, QueryTriggerInteraction.Collide);
