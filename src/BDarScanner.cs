@@ -1059,17 +1059,14 @@ public class BDarScanner : FVRPhysicalObject
 		GetScreenBounds(out float xMax, out float yMax);
 
 		// Project into 2D local dimensions based on current range and calculated radar boundaries
-		Vector3 targetLocalPos = new Vector3(
-			0f,
-			0f,
-			-0.0001f
-		);
-
 		// Range maps to the screen edge on each axis separately. With range 30, xMax 0.14 and yMax
 		// 0.22, a target 15 m right and 15 m ahead lands at (0.07, 0.11). Anything behind the
 		// scanner has a negative y and is hidden, so only the forward half is shown.
-		targetLocalPos.x = (relativeOffset.x / currentRange) * xMax;
-		targetLocalPos.y = (relativeOffset.z / currentRange) * yMax;
+		Vector3 targetLocalPos = new Vector3(
+			(relativeOffset.x / currentRange) * xMax,
+			(relativeOffset.z / currentRange) * yMax,
+			-0.0001f
+		);
 
 		// Hide the blip if the point is outside viewable screen bounds
 		if (targetLocalPos.y < 0f || targetLocalPos.y > yMax || Mathf.Abs(targetLocalPos.x) > xMax)
