@@ -659,8 +659,9 @@ public class BDarScanner : FVRPhysicalObject
 			projectedForward = Vector3.forward;
 		}
 
-		// Initialize Director with flat horizontal world rotation so InverseTransformPoint ALWAYS
-		// projects items onto pure local X-Z horizontal plane regardless of scanner tilt.
+		// Initialize the direction reference with flat horizontal world rotation so
+		// InverseTransformPoint ALWAYS projects items onto pure local X-Z horizontal plane
+		// regardless of scanner tilt.
 		_directionReference.transform.rotation = Quaternion.LookRotation(projectedForward.normalized, Vector3.up);
 	}
 
@@ -717,7 +718,7 @@ public class BDarScanner : FVRPhysicalObject
 		{
 			float currentAngle = i * step;
 
-			// Rotate the director forward vector around the world up axis
+			// Rotate the direction reference's forward vector around the world up axis
 			Vector3 direction = Quaternion.Euler(0f, currentAngle, 0f) * _directionReference.transform.forward;
 			direction.Normalize();
 
@@ -748,7 +749,7 @@ public class BDarScanner : FVRPhysicalObject
 
 			if (hitFound)
 			{
-				// Convert perfectly horizontally flattened local coordinate space relative to scanner director center
+				// Convert perfectly horizontally flattened local coordinate space relative to the direction reference
 				Vector3 relativeOffset = _directionReference.transform.InverseTransformPoint(hit.point);
 
 				Vector3 targetLocalPos = new Vector3(
@@ -781,7 +782,7 @@ public class BDarScanner : FVRPhysicalObject
 					pureWallDir = Vector3.forward;
 				}
 
-				// Transform back into DirectionReference's pure horizontal local X-Z space
+				// Transform back into the direction reference's pure horizontal local X-Z space
 				Vector3 finalLocalDir = _directionReference.transform.InverseTransformDirection(pureWallDir);
 				// This is the tangent's angle in the screen plane, measured from the screen's x
 				// axis. A wall running straight ahead gives 90 degrees.
